@@ -57,3 +57,11 @@ internal interface IShellLinkW
     /// </summary>
     void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
 }
+
+/// <summary>
+/// The shell's link class; creating it gives the object behind IShellLinkW and IPersistFile.
+/// </summary>
+[ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+internal class ShellLink
+{
+}
