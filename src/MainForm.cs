@@ -407,10 +407,13 @@ public sealed class MainForm : Form
                 _status.Text = "Client update skipped — starting game";
                 _detail.Text = ex.Message;
             }
+            finally
+            {
+                // Invalidates this run's progress callbacks, also when the sync fails or is
+                // cancelled, so late reports don't replace the launch, error or cancel status.
+                _progressEpoch++;
+            }
 
-            // Invalidates this run's progress callbacks, so late reports don't replace the launch
-            // status.
-            _progressEpoch++;
             _status.Text = "Starting game…";
             _detail.Text = $"{host}:{port}";
             GameConnect.Launch(_installPath!, host, port);

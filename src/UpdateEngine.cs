@@ -50,14 +50,16 @@ internal sealed class UpdateEngine
                     progress.Report(new UpdateProgress("Extracting: " + p.Item1, p.Item2, p.Item3)))), ct).ConfigureAwait(false);
 
             try { File.Delete(basePath); } catch { /* ignore */ }
-            // After extraction the local manifest is assumed to match the remote hashes without
-            // rehashing; the per-file pass below still checks each file exists.
+            // After extraction the local manifest holds the hashes of the extracted files, so the
+            // per-file pass below fetches those the archive holds in an older form.
             local = new LocalManifest { Version = manifest.Version };
             foreach (var file in manifest.Files)
             {
                 if (string.IsNullOrWhiteSpace(file.Path))
                     continue;
-                local.Files[NormalizeKey(file.Path)] = file.Sha256.ToLowerInvariant();
+                var extracted = CombineWithin(installPath, file.Path.Replace('/', Path.DirectorySeparatorChar));
+                if (File.Exists(extracted))
+                    local.Files[NormalizeKey(file.Path)] = HashUtil.Sha256File(extracted);
             }
             ConfigStore.SaveLocalManifest(installPath, local);
         }

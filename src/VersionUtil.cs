@@ -7,8 +7,9 @@ internal static class VersionUtil
         if (string.IsNullOrWhiteSpace(s))
             return new Version(0, 0, 0, 0);
         var t = s.Trim();
+        // Missing parts count as 0, not -1, so "1.0.0" and "1.0.0.0" compare equal.
         if (Version.TryParse(t, out var v))
-            return v;
+            return new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision));
         // Fallback for strings Version.TryParse rejects, such as a single number: "5" becomes
         // 5.0.0.0. A non-numeric part sends the whole result to 0.0.0.0.
         var parts = t.Split('.');

@@ -59,6 +59,18 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
+    public async Task EmptyFolderGetsFilesChangedSinceTheArchiveWasPacked()
+    {
+        TestFiles.Write(_client, "Data/Local/Text.txt", "text v2");
+
+        await SyncAsync();
+        await SyncAsync();
+
+        Assert.Equal(["/base.7z", "/files/Data/Local/Text.txt"], Downloads);
+        Assert.Equal("text v2", Installed("Data/Local/Text.txt"));
+    }
+
+    [Fact]
     public async Task InstalledClientDownloadsOnlyTheChangedFile()
     {
         await SyncAsync();
@@ -125,6 +137,17 @@ public sealed class UpdateTests : IDisposable
         Assert.Contains("hash mismatch", error);
         Assert.Equal("launcher 1.0.0", Installed(AppPaths.LauncherExeName));
         Assert.Contains("/launcher/CYLAVAN.Launcher.exe", server.Requests);
+    }
+
+    [Fact]
+    public async Task LauncherOfTheSameVersionWithMorePartsIsNotUpdated()
+    {
+        var manifest = new RemoteManifest { LauncherVersion = SelfUpdate.CurrentVersion + ".0" };
+
+        var (restarting, error) = await SelfUpdate.TryUpdateAndRestartAsync(_install, manifest, _http, null, CancellationToken.None);
+
+        Assert.False(restarting);
+        Assert.Null(error);
     }
 
     [Fact]
