@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using CYLAVAN.Launcher;
 
 namespace CYLAVAN.Launcher;
 
@@ -35,7 +34,7 @@ internal static class Program
 
         // The mutex name is per session. A second instance in the same session only shows a notice
         // and exits.
-        using var mutex = new Mutex(true, @"Local\CYLAVAN.MU.Launcher", out var newInstance);
+        var mutex = new Mutex(true, @"Local\CYLAVAN.MU.Launcher", out var newInstance);
         try
         {
             if (!newInstance)
@@ -53,7 +52,7 @@ internal static class Program
         }
         finally
         {
-            mutex?.Dispose();
+            mutex.Dispose();
         }
     }
 }

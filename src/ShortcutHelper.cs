@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace CYLAVAN.Launcher;
 
-internal static partial class ShortcutHelper
+internal static class ShortcutHelper
 {
     /// <summary>
     /// Writes the shortcut to the user's desktop, replacing any existing file of the same name.
