@@ -70,9 +70,7 @@ internal static class SelfUpdate
             var bak = target + ".bak";
             // An empty ProcessPath makes GetFullPath throw. The outer catch turns that into an
             // error result.
-            var self = Path.GetFullPath(Environment.ProcessPath ?? "");
-
-            var selfRunning = string.Equals(Path.GetFullPath(self), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase);
+            _ = Path.GetFullPath(Environment.ProcessPath ?? "");
 
             try
             {
@@ -81,9 +79,7 @@ internal static class SelfUpdate
 
                 // The running exe can be renamed but not overwritten. Moving it to .bak frees the
                 // target name for the new file.
-                if (selfRunning && File.Exists(target))
-                    File.Move(target, bak);
-                else if (File.Exists(target))
+                if (File.Exists(target))
                     File.Move(target, bak);
 
                 File.Move(newPath, target, overwrite: true);
