@@ -10,7 +10,7 @@ internal static class ArchiveExtract
     /// Extracts a 7z archive with its folders, replacing files that are there. Reports the entry
     /// name with the bytes extracted so far and the archive's unpacked total.
     /// </summary>
-    public static void ExtractTo(string archivePath, string destDir, IProgress<(string, long, long)> progress)
+    public static void ExtractTo(string archivePath, string destDir, IProgress<(string Entry, long Done, long Total)> progress)
     {
         Directory.CreateDirectory(destDir);
         using var archive = SevenZipArchive.Open(archivePath, new ReaderOptions());

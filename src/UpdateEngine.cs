@@ -46,8 +46,8 @@ internal sealed class UpdateEngine
 
             progress.Report(new UpdateProgress("Extracting client…", 0, Math.Max(1, manifest.BaseSize)));
             await Task.Run(() => ArchiveExtract.ExtractTo(basePath, installPath,
-                new Progress<(string, long, long)>(p =>
-                    progress.Report(new UpdateProgress("Extracting: " + p.Item1, p.Item2, p.Item3)))), ct).ConfigureAwait(false);
+                new Progress<(string Entry, long Done, long Total)>(p =>
+                    progress.Report(new UpdateProgress("Extracting: " + p.Entry, p.Done, p.Total)))), ct).ConfigureAwait(false);
 
             try { File.Delete(basePath); } catch { /* ignore */ }
             // After extraction the local manifest holds the hashes of the extracted files, so the
