@@ -446,8 +446,7 @@ public sealed class MainForm : Form
         _bar.Style = ProgressBarStyle.Continuous;
         // Maps the byte ratio onto the 0–1000 bar. For example, 280 MB of 560 MB gives 500. The
         // clamp absorbs done > total.
-        var value = (int)Math.Clamp(done * 1000.0 / total, 0, 1000);
-        _bar.Value = value;
+        _bar.Value = (int)Math.Clamp(done * 1000.0 / total, 0, 1000);
     }
 
     /// <summary>
