@@ -9,7 +9,7 @@ namespace CYLAVAN.Launcher;
 /// </summary>
 internal sealed class HttpDownloads : IDisposable
 {
-    private const string DefaultBaseUrl = "https://downloads.example/updates/";
+    public const string DefaultBaseUrl = "https://downloads.example/updates/";
 
     private readonly HttpClient _client = new();
 

@@ -173,7 +173,7 @@ internal sealed class UpdateEngine
         var files = manifest.FilesBaseUrl.TrimEnd('/');
         if (files.EndsWith("/files", StringComparison.OrdinalIgnoreCase))
             return files[..^"/files".Length] + "/";
-        return "https://downloads.example/updates/";
+        return HttpDownloads.DefaultBaseUrl;
     }
 
     /// <summary>
