@@ -22,6 +22,8 @@ internal sealed class UpdateEngine
         Directory.CreateDirectory(tmp);
 
         var local = ConfigStore.LoadLocalManifest(installPath);
+        // A repair trusts no cached hash, except those just taken from the extracted files.
+        var useCachedHashes = !forceRepair;
         // The full base archive is used on a forced repair, when main.exe is missing, or when no
         // local manifest exists, but only if the manifest names an archive.
         if ((forceRepair || !File.Exists(Path.Combine(installPath, "main.exe")) || local.Files.Count == 0)
@@ -62,6 +64,7 @@ internal sealed class UpdateEngine
                     local.Files[NormalizeKey(file.Path)] = HashUtil.Sha256File(extracted);
             }
             ConfigStore.SaveLocalManifest(installPath, local);
+            useCachedHashes = true;
         }
 
         var toDownload = new List<ManifestFile>();
@@ -73,8 +76,9 @@ internal sealed class UpdateEngine
             var rel = file.Path.Replace('/', Path.DirectorySeparatorChar);
             var dest = CombineWithin(installPath, rel);
             string? localHash = null;
-            // On repair the cached hash is ignored, so every existing file is rehashed from disk.
-            if (!forceRepair && local.Files.TryGetValue(NormalizeKey(file.Path), out var cached))
+            // On repair, hashes cached before this run are ignored, so every existing file is
+            // rehashed from disk.
+            if (useCachedHashes && local.Files.TryGetValue(NormalizeKey(file.Path), out var cached))
                 localHash = cached;
             if (localHash is null && File.Exists(dest))
             {
